@@ -407,18 +407,27 @@ namespace TORTEZA.MboxWriter
                         if (!string.IsNullOrEmpty(files.m_strEMLFilePath))
                         {
                             // With an EML path, addEMLFromMIME first rebuilds the message from the
-                            // item's fields and saves it over that path. addEMLFromPath then
-                            // reloads it and writes it to the mbox. Only the second status is
-                            // kept.
+                            // item's fields and saves it over that path. It is then reloaded and
+                            // written to the mbox, through Aspose when aspose_set. Only the second
+                            // status is kept.
                             status = addEMLFromMIME(files);
-                            status = addEMLFromPath(files.m_strEMLFilePath,files);
+                            status = aspose_set ? addEMLFromPath_AspEmail(files.m_strEMLFilePath) : addEMLFromPath(files.m_strEMLFilePath,files);
                         }
                         else
                         {
-                            // Without an EML path, addEMLFromMIME only assigns a new path under
-                            // the destination folder and sets temp_eml_set; nothing is written to
-                            // the mbox on this branch.
+                            // Without an EML path, addEMLFromMIME saves the rebuilt message to a
+                            // new path under the destination folder and sets temp_eml_set; it is
+                            // written to the mbox the same way, then that temporary file is
+                            // deleted.
                             status = addEMLFromMIME(files);
+                            if (status)
+                                status = aspose_set ? addEMLFromPath_AspEmail(files.m_strEMLFilePath) : addEMLFromPath(files.m_strEMLFilePath, files);
+                            if (temp_eml_set)
+                            {
+                                File.Delete(files.m_strEMLFilePath);
+                                files.m_strEMLFilePath = null;
+                                temp_eml_set = false;
+                            }
                         }
                         itemInfo.Subject = files.Subject;
                         itemInfo.Type = TORTEZA.Writer.ItemType.Eml;
@@ -820,8 +829,8 @@ namespace TORTEZA.MboxWriter
         {
             try
             {
-                // Aspose writes the message into the mbox stream that is currently open. This runs
-                // instead of the Chilkat path only when aspose_set is used by the caller.
+                // Aspose writes the message into the mbox stream that is currently open. AddItem
+                // runs this instead of the Chilkat path when aspose_set.
                 MboxrdStorageWriter writer = new MboxrdStorageWriter(oMBoxFile, false);
                 Aspose.Email.Mail.MailMessage msg = Aspose.Email.Mail.MailMessage.Load(sEMLPath);
                 writer.WriteMessage(msg);
@@ -1069,7 +1078,7 @@ namespace TORTEZA.MboxWriter
                             if (!Directory.Exists(tempDirectory))
                                 Directory.CreateDirectory(tempDirectory);
                             attachTempFolder = tempDirectory;
-                            tempDirectory += Path.DirectorySeparatorChar + GetAttachmentFileName(curAttachment.FileName);
+                            tempDirectory += "\\" + GetAttachmentFileName(curAttachment.FileName);
 
                             // Gives each attachment a name that is unique within the Attach
                             // folder, so two attachments with the same file name don't overwrite
@@ -1160,9 +1169,6 @@ namespace TORTEZA.MboxWriter
                         {
                         }
                     }
-                    // The rebuilt message replaces any existing file at this path. AddItem reads
-                    // it back straight afterwards.
-                    emailObject.SaveEml(p_objMail.m_strEMLFilePath);
                 }
                 else
                 {
@@ -1171,6 +1177,9 @@ namespace TORTEZA.MboxWriter
                     p_objMail.m_strEMLFilePath = m_DestinationFolder + "\\" + System.Guid.NewGuid() + ".eml";
                     temp_eml_set = true;
                 }
+                // The rebuilt message replaces any existing file at this path. AddItem reads
+                // it back straight afterwards.
+                emailObject.SaveEml(p_objMail.m_strEMLFilePath);
                 emailObject.Dispose();
                 emailObject = null;
 

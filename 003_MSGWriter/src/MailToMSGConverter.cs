@@ -14,7 +14,7 @@ namespace MSGWriter
     /// route through Methods is the fallback. Renamed output and full disks are reported through
     /// events.
     /// </summary>
-    class MailToMSGConverter
+    public class MailToMSGConverter
     {
         public const string CLASS_NAME = "MailToMSGConverter";
 
@@ -88,7 +88,7 @@ namespace MSGWriter
         /// Aspose entry point. Any exception escaping the conversion is logged, and the method
         /// returns false with the out values still null.
         /// </summary>
-        internal bool SaveMailUsingAspose(CreateParams ObjParams, out string SavedFilePath, out bool FileNameChanged, bool p_DiskFullInfo, out string OriginalPath)
+        public bool SaveMailUsingAspose(CreateParams ObjParams, out string SavedFilePath, out bool FileNameChanged, bool p_DiskFullInfo, out string OriginalPath)
         {
             bool success = false;
             FileNameChanged = false;
@@ -395,7 +395,7 @@ namespace MSGWriter
         /// <summary>
         /// MailBee-route entry point. It stores p_DiskFullInfo in m_diskFullInfo before converting.
         /// </summary>
-        internal bool SaveMail(CreateParams ObjParams, out string SavedFilePath, out bool FileNameChanged, bool p_DiskFullInfo)
+        public bool SaveMail(CreateParams ObjParams, out string SavedFilePath, out bool FileNameChanged, bool p_DiskFullInfo)
         {
             bool success = false;
             SavedFilePath = null;

@@ -1,6 +1,5 @@
-using System.Collections.Generic;using System.Text;using System.Diagnostics;using System.Collections;using Logger;using System.Windows.Forms;
-using System.Drawing;using System.Data;using System.ComponentModel;using SysMessagingItems;using UIGadgets;using CG.Controls.Grid.DataGrid;using SysLocalLibrary;using System; 
-using SysLocalLibrary.NameSpaceUtilities;
+using System.Collections.Generic;using System.Text;using System.Diagnostics;using System.Collections;using System.Windows.Forms;
+using System.Drawing;using System.Data;using System.ComponentModel;using System; 
 
 
 namespace GalneVan.Widgets.BriroNex.Contacts {
