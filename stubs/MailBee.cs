@@ -98,11 +98,10 @@ namespace MailBee.Mime
             BodyBuilder objBuilder = new BodyBuilder();
             objBuilder.TextBody = m_strPlainText;
             objBuilder.HtmlBody = m_strHtmlText;
-            List<MimeEntity> lstAttached = Attachments.m_lstAttachments.Select(a => a.m_objPart).ToList();
             foreach (MimeEntity objPart in m_objMessage.BodyParts.Where(p => !(p is TextPart) && !p.IsAttachment && !(p is MessagePart)))
                 objBuilder.LinkedResources.Add(objPart);
-            foreach (MimeEntity objPart in lstAttached)
-                objBuilder.Attachments.Add(objPart);
+            foreach (Attachment objAttachment in Attachments.m_lstAttachments)
+                objBuilder.Attachments.Add(objAttachment.m_objPart);
             m_objMessage.Body = objBuilder.ToMessageBody();
             return m_objMessage;
         }

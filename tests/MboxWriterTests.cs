@@ -125,6 +125,7 @@ namespace Tests
             Assert.StartsWith("From old@example.com", File.ReadAllText(strMbox));
             Assert.Contains("Subject: Quarterly", File.ReadAllText(strMbox));
 
+            // Create writes a new file; like Append, it adds to a file that is already there.
             MboxWriter objCreate = NewWriter(Mode.Create);
             Assert.NotEqual(objAppend.GetWriterID(), objCreate.GetWriterID());
             File.Delete(strMbox);
@@ -136,7 +137,7 @@ namespace Tests
             File.Delete(strMbox);
             objCreate.AddItem(TestItems.NewMailFolder("\\Inbox"), NewItem());
             objCreate.Release();
-            Assert.Equal(1, Regex.Matches(File.ReadAllText(strMbox), "^From alice", RegexOptions.Multiline).Count);
+            Assert.Single(Regex.Matches(File.ReadAllText(strMbox), "^From alice", RegexOptions.Multiline).Cast<Match>());
         }
 
         [Fact]

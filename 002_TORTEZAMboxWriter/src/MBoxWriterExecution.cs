@@ -1169,17 +1169,18 @@ namespace TORTEZA.MboxWriter
                         {
                         }
                     }
+                    // The rebuilt message replaces any existing file at this path. AddItem reads
+                    // it back straight afterwards.
+                    emailObject.SaveEml(p_objMail.m_strEMLFilePath);
                 }
                 else
                 {
                     // A fresh GUID name is used so that items without an EML path never share a
-                    // file name.
+                    // file name. AddItem writes it to the mbox, then deletes it.
                     p_objMail.m_strEMLFilePath = m_DestinationFolder + "\\" + System.Guid.NewGuid() + ".eml";
                     temp_eml_set = true;
+                    emailObject.SaveEml(p_objMail.m_strEMLFilePath);
                 }
-                // The rebuilt message replaces any existing file at this path. AddItem reads
-                // it back straight afterwards.
-                emailObject.SaveEml(p_objMail.m_strEMLFilePath);
                 emailObject.Dispose();
                 emailObject = null;
 

@@ -70,7 +70,8 @@ namespace ExportExample
             MSGWriter.MailToMSGConverter objConverter = new MSGWriter.MailToMSGConverter();
             objConverter.eOnLongPathToExport += info => Console.WriteLine("long path: " + info.OriginalFileName + " -> " + info.ChangedFileName);
             objConverter.eDriveFullInfo += () => Console.WriteLine("drive full");
-            Directory.CreateDirectory(args[1]);
+            string strShortFolder = Path.Combine(args[1], "Short");
+            Directory.CreateDirectory(strShortFolder);
 
             bool bAllDone = true;
             foreach (string strEmlFile in args.Skip(2))
@@ -79,7 +80,7 @@ namespace ExportExample
                 objParams.objGenericMsgItem = ReadMail(strEmlFile, p_strWorkFolder);
                 objParams.DestinationFolderPath = args[1];
                 objParams.DestinationFileNameWithoutExtension = Path.GetFileNameWithoutExtension(strEmlFile);
-                objParams.ShortFolderPath = Path.Combine(args[1], "Short");
+                objParams.ShortFolderPath = strShortFolder;
                 objParams.TempStorageFolderPath = p_strWorkFolder;
 
                 string strSavedPath, strOriginalPath;
