@@ -67,8 +67,8 @@ namespace Chilkat
             {
                 if (m_objBuilder != null)
                     m_objBuilder.TextBody = value;
-                else if (FindTextPart(false) != null)
-                    FindTextPart(false).Text = value;
+                else
+                    SetPartText(false, value);
             }
         }
 
@@ -86,8 +86,8 @@ namespace Chilkat
         {
             if (m_objBuilder != null)
                 m_objBuilder.HtmlBody = p_strHtml;
-            else if (FindTextPart(true) != null)
-                FindTextPart(true).Text = p_strHtml;
+            else
+                SetPartText(true, p_strHtml);
         }
 
         public void AddTo(string p_strName, string p_strAddress)
@@ -180,9 +180,14 @@ namespace Chilkat
             m_objMessage.From.Add(StubMime.ToMailbox(p_strName, p_strAddress ?? ""));
         }
 
-        private TextPart FindTextPart(bool p_bHtml)
+        /// <summary>
+        /// Sets the text of a loaded message's HTML or plain body part, when it has one.
+        /// </summary>
+        private void SetPartText(bool p_bHtml, string p_strText)
         {
-            return m_objMessage.BodyParts.OfType<TextPart>().FirstOrDefault(p => !p.IsAttachment && (p_bHtml ? p.IsHtml : p.IsPlain));
+            TextPart objPart = m_objMessage.BodyParts.OfType<TextPart>().FirstOrDefault(p => !p.IsAttachment && (p_bHtml ? p.IsHtml : p.IsPlain));
+            if (objPart != null)
+                objPart.Text = p_strText;
         }
 
         private MimeMessage Build()
