@@ -16,6 +16,8 @@ namespace ExportExample
     /// </summary>
     class Program
     {
+        const string DEMO_HTML_TEXT = "<p>Exported by the ExportExample trial version: the body is left out.</p>";
+
         static int Main(string[] args)
         {
             log4net.Config.XmlConfigurator.Configure();
@@ -82,6 +84,8 @@ namespace ExportExample
                 objParams.DestinationFileNameWithoutExtension = Path.GetFileNameWithoutExtension(strEmlFile);
                 objParams.ShortFolderPath = strShortFolder;
                 objParams.TempStorageFolderPath = p_strWorkFolder;
+                // This host has no licence: it runs as the trial version.
+                objParams.demoLimitationDetails = new DemoLimitationDetails { IS_DEMO_VERSION = true, HTMLDEMOTEXT = DEMO_HTML_TEXT };
 
                 string strSavedPath, strOriginalPath;
                 bool bChanged;
