@@ -69,6 +69,13 @@ namespace Tests
             Assert.Single(arrLines, l => l.StartsWith("From "));
             Assert.DoesNotContain(arrLines, l => l.Contains("old@example.com") || l.Contains("old-to@example.com"));
             Assert.Equal(new[] { "Quarterly" }, m_lstExported);
+
+            // Back to a folder whose file exists: its items go into its own file.
+            objWriter.AddItem(TestItems.NewMailFolder("\\Sent"), NewItem());
+            objWriter.AddItem(TestItems.NewMailFolder("\\Inbox\\Work"), NewItem());
+            objWriter.Release();
+            Assert.Equal(2, Regex.Matches(MboxText("Inbox/Work", "Work"), "^From alice", RegexOptions.Multiline).Count);
+            Assert.Single(Regex.Matches(MboxText("Sent", "Sent"), "^From alice", RegexOptions.Multiline).Cast<Match>());
         }
 
         [Fact]
@@ -95,6 +102,7 @@ namespace Tests
             Assert.True(objWriter.AddFolderItems(TestItems.NewMailFolder("\\Inbox"), new[] { NewItem(), NewItem() }));
             objWriter.Release();
             Assert.Equal(2, Regex.Matches(MboxText("Inbox", "Inbox"), "^From alice@example.com ", RegexOptions.Multiline).Count);
+            Assert.Empty(Directory.GetFiles(m_strDestination, "*.mbox"));
         }
 
         [Fact]
@@ -155,6 +163,20 @@ namespace Tests
             objWriter.Release();
             Assert.Empty(m_lstExported);
             Assert.Equal(2, objLog.GetEvents().Count(e => e.RenderedMessage.Contains("AddItem")));
+
+            // No mbox can be opened where a file stands in for the folder, and an attachment
+            // without content can't be written: both items fail.
+            List<string> lstFailed = new List<string>();
+            objWriter.OnExportFailure += info => lstFailed.Add(info.Subject);
+            File.WriteAllText(Path.Combine(m_strDestination, "Blocked"), "");
+            Assert.False(objWriter.AddItem(TestItems.NewMailFolder("\\Blocked"), NewItem()));
+            CreateParams objItem = NewItem();
+            ((Mail)objItem.objGenericMsgItem).Attachments.Add(new Attachment { FileName = "lost.txt" });
+            Assert.False(objWriter.AddItem(TestItems.NewMailFolder("\\Inbox"), objItem));
+            objWriter.Release();
+            Assert.Equal(new[] { "Quarterly", "Quarterly" }, lstFailed);
+            Assert.Empty(m_lstExported);
+            Assert.Contains(objLog.GetEvents(), e => e.RenderedMessage.Contains("addEMLFromMIME"));
             log4net.LogManager.GetRepository(typeof(Logger.ExceptionLogger).Assembly).ResetConfiguration();
         }
     }

@@ -51,6 +51,10 @@ namespace TORTEZA.MboxWriter
         /// </summary>
         internal FileStream oMBoxFile;
         internal BinaryWriter oSW;
+        /// <summary>
+        /// Path of the mbox file that oMBoxFile and oSW are open on
+        /// </summary>
+        private string m_strMboxFilePath;
         private ExceptionLogger m_LogFileObj;
         private Hashtable m_CreatedFolders;
         private Guid m_guid;
@@ -100,10 +104,13 @@ namespace TORTEZA.MboxWriter
         /// <param name="p_FilePath"></param>
         private void createMboxFile(String p_FilePath)
         {
+            // A stream still open belongs to another file: it is closed before this one opens.
+            Release();
+            m_strMboxFilePath = p_FilePath;
             try
             {
                 // Create truncates an existing file. Append requires write-only access. If m_Mode
-                // is neither, oMBoxFile keeps its previous value.
+                // is neither, no stream is opened.
                 if (m_Mode == Mode.Create)
                 {
                     oMBoxFile = new FileStream(p_FilePath, FileMode.Create);
@@ -185,7 +192,7 @@ namespace TORTEZA.MboxWriter
                     if (p_objFolder.m_folderPath != null)
                         folderPath = m_DestinationFolder + Path.DirectorySeparatorChar + p_objFolder.m_folderPath.TrimStart(new char[] { '\\' });
                     else
-                        folderPath = m_DestinationFolder.TrimStart(new char[] { '\\' });
+                        folderPath = m_DestinationFolder;
 
                     // An empty folder name is replaced, so the name is never empty from here on.
                     if (!string.IsNullOrEmpty(p_objFolder.m_strFolderName))
@@ -266,10 +273,9 @@ namespace TORTEZA.MboxWriter
                 if (p_objFolder != null)
                 {
                     string strMboxFileName;
-                    // This path joins the destination and the folder name directly. AddItem opens
-                    // its own file for each item anyway, and only the status of the last item is
-                    // returned. An empty item array returns false.
-                    strMboxFileName = m_DestinationFolder + Path.DirectorySeparatorChar + p_objFolder.m_strFolderName + ".mbox";
+                    // The file AddItem writes: <destination>\<folder path>\<folder name>.mbox. Only
+                    // the status of the last item is returned. An empty item array returns false.
+                    strMboxFileName = (m_DestinationFolder + "\\" + RemoveInvalidChar(p_objFolder.m_folderPath)).TrimEnd(new char[] { '\\' }) + Path.DirectorySeparatorChar + p_objFolder.m_strFolderName + ".mbox";
                     if (!File.Exists(strMboxFileName))
                     {
                         createMboxFile(strMboxFileName);
@@ -370,8 +376,9 @@ namespace TORTEZA.MboxWriter
                             Directory.CreateDirectory(destinationFolder);
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        m_LogFileObj.LogError(CLASS_NAME, "AddItem", ex.Message);
                     }
                     if (p_objFolder.m_strFolderName.Length > 64)
                         p_objFolder.m_strFolderName = p_objFolder.m_strFolderName.Substring(0, 20) + "LongPathFile";
@@ -379,8 +386,8 @@ namespace TORTEZA.MboxWriter
                     strMboxFileName = string.Empty;
                     strMboxFileName = destinationFolder.TrimEnd(new char[] { '\\' }) + Path.DirectorySeparatorChar + p_objFolder.m_strFolderName + ".mbox";
                     // A new file goes through the Create/Append open. For an existing file, the
-                    // stream already open is reused if there is one; otherwise the file is opened
-                    // for append.
+                    // stream already open on it is reused if there is one; otherwise the file is
+                    // opened for append.
                     if (!File.Exists(strMboxFileName))
                     {
                         createMboxFile(strMboxFileName);
@@ -408,10 +415,10 @@ namespace TORTEZA.MboxWriter
                         {
                             // With an EML path, addEMLFromMIME first rebuilds the message from the
                             // item's fields and saves it over that path. It is then reloaded and
-                            // written to the mbox, through Aspose when aspose_set. Only the second
-                            // status is kept.
+                            // written to the mbox, through Aspose when aspose_set. The item
+                            // succeeds only when both steps do.
                             status = addEMLFromMIME(files);
-                            status = aspose_set ? addEMLFromPath_AspEmail(files.m_strEMLFilePath) : addEMLFromPath(files.m_strEMLFilePath,files);
+                            status = (aspose_set ? addEMLFromPath_AspEmail(files.m_strEMLFilePath) : addEMLFromPath(files.m_strEMLFilePath,files)) && status;
                         }
                         else
                         {
@@ -420,10 +427,9 @@ namespace TORTEZA.MboxWriter
                             // written to the mbox the same way, then that temporary file is
                             // deleted.
                             status = addEMLFromMIME(files);
-                            if (status)
-                                status = aspose_set ? addEMLFromPath_AspEmail(files.m_strEMLFilePath) : addEMLFromPath(files.m_strEMLFilePath, files);
                             if (temp_eml_set)
                             {
+                                status = (aspose_set ? addEMLFromPath_AspEmail(files.m_strEMLFilePath) : addEMLFromPath(files.m_strEMLFilePath, files)) && status;
                                 File.Delete(files.m_strEMLFilePath);
                                 files.m_strEMLFilePath = null;
                                 temp_eml_set = false;
@@ -525,11 +531,14 @@ namespace TORTEZA.MboxWriter
         }
 
         /// <summary>
-        /// Streams that are already open are kept whatever path they point to. A new stream, always
-        /// in append mode, is opened only when none is open.
+        /// A stream already open on this file is kept; one open on another file is closed. A new
+        /// stream, always in append mode, is opened only when none is open.
         /// </summary>
         private void createMboxFile(String p_FilePath, bool p_AlreadyExistFlag)
         {
+            if (p_FilePath != m_strMboxFilePath)
+                Release();
+            m_strMboxFilePath = p_FilePath;
             try
             {
                 if (oMBoxFile == null)
@@ -555,7 +564,7 @@ namespace TORTEZA.MboxWriter
                 try
                 {
                     // A failed load is retried once. A second failure goes to the outer catch,
-                    // which logs it, and the method still returns true.
+                    // which logs it and returns false.
                     oEmail.LoadEml(sEMLPath);
                 }
                 catch (Exception ex)
@@ -594,8 +603,7 @@ namespace TORTEZA.MboxWriter
                         try
                         {
                             // When GetMime fails, the EML file is copied line by line under the
-                            // From line instead, and the method returns false. This is the only
-                            // false result.
+                            // From line instead, and the method returns false.
                             WriteBinary(sEMLPath, sEML);
                             return false;
                         }
@@ -641,11 +649,13 @@ namespace TORTEZA.MboxWriter
                     {
                         m_LogFileObj.LogError(CLASS_NAME, "addEMLFromPath", e.Message);
                     }
+                    return false;
                 }
             }
             catch (Exception ex)
             {
                 m_LogFileObj.LogError(CLASS_NAME, "addEMLFromPath", ex.Message);
+                return false;
             }
             finally
             {
@@ -657,8 +667,7 @@ namespace TORTEZA.MboxWriter
                 sFinalEML = null;
             }
 
-            // Every path except the GetMime failure returns true, even when loading or writing
-            // failed and was only logged.
+            // Reached only when the record was written to the mbox.
             return true;
         }
 
@@ -806,11 +815,13 @@ namespace TORTEZA.MboxWriter
                     {
                         m_LogFileObj.LogError(CLASS_NAME, "addEMLFromPath", e.Message);
                     }
+                    return false;
                 }
             }
             catch (Exception ex)
             {
                 m_LogFileObj.LogError(CLASS_NAME, "addEMLFromPath", ex.Message);
+                return false;
             }
             finally
             {
@@ -858,13 +869,13 @@ namespace TORTEZA.MboxWriter
                 oSW.Write(System.Text.Encoding.UTF8.GetBytes("\r\n"));
 
                 string line;
-                System.IO.StreamReader file = new System.IO.StreamReader(sEMLPath);
-                while ((line = file.ReadLine()) != null)
+                using (System.IO.StreamReader file = new System.IO.StreamReader(sEMLPath))
                 {
-                    oSW.Write(System.Text.Encoding.UTF8.GetBytes(line + "\r\n"));
+                    while ((line = file.ReadLine()) != null)
+                    {
+                        oSW.Write(System.Text.Encoding.UTF8.GetBytes(line + "\r\n"));
+                    }
                 }
-
-                file.Close();
 
                 oSW.Write(System.Text.Encoding.UTF8.GetBytes("\r\n\r\n"));
             }
@@ -880,13 +891,15 @@ namespace TORTEZA.MboxWriter
             string sBody = string.Empty;
             List<string> attachmentFilesList = new List<string>();
             string attachTempFolder = string.Empty;
+            bool attachmentsAdded = true;
+            Email emailObject = null;
 
             try
             {
 
                 #region Chilkat Email Object
 
-                Email emailObject = new Email();
+                emailObject = new Email();
                 if (!string.IsNullOrEmpty(p_objMail.To))
                 {
                     // Values containing "CN=" are split by hand, on ',' if one is present,
@@ -1112,6 +1125,8 @@ namespace TORTEZA.MboxWriter
                                         {
                                             RaiseOnExportDriveFull();
                                         }
+                                        m_LogFileObj.LogError(CLASS_NAME, "addEMLFromMIME", ioException.Message);
+                                        attachmentsAdded = false;
                                     }
                                     // Embedded attachments are written and attached here. The
                                     // continue skips the identical block below so the file is not
@@ -1130,6 +1145,8 @@ namespace TORTEZA.MboxWriter
                                     {
                                         RaiseOnExportDriveFull();
                                     }
+                                    m_LogFileObj.LogError(CLASS_NAME, "addEMLFromMIME", ioException.Message);
+                                    attachmentsAdded = false;
                                 }
                             }
                         }
@@ -1140,6 +1157,7 @@ namespace TORTEZA.MboxWriter
                                 RaiseOnExportDriveFull();
                             }
                             m_LogFileObj.LogError(CLASS_NAME, "addEMLFromMIME", exe.Message);
+                            attachmentsAdded = false;
                         }
                     }
                 }
@@ -1198,6 +1216,8 @@ namespace TORTEZA.MboxWriter
             }
             finally
             {
+                if (emailObject != null)
+                    emailObject.Dispose();
                 //Files attached to Eml
                 foreach (string file in attachmentFilesList)
                 {
@@ -1221,7 +1241,8 @@ namespace TORTEZA.MboxWriter
                     m_LogFileObj.LogError(CLASS_NAME, "addEMLFromMIME", exIgnore.Message);
                 }
             }
-            return true;
+            // False when an attachment could not be added to the rebuilt message.
+            return attachmentsAdded;
         }
 
         private string getBCC(Email oEmail)

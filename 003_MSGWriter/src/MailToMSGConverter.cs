@@ -33,8 +33,8 @@ namespace MSGWriter
         public event ExportFileNameChanged eOnLongPathToExport;
 
         /// <summary>
-        /// Passed on to the Methods conversion calls. SaveMail overwrites it on every call, so its
-        /// value lasts across later calls on the same instance.
+        /// Passed on to the Methods conversion calls. SaveMail and SaveMailUsingAspose set it from
+        /// their caller's flag on every call.
         /// </summary>
         public bool m_diskFullInfo = true;
         
@@ -92,7 +92,7 @@ namespace MSGWriter
         {
             bool success = false;
             FileNameChanged = false;
-            p_DiskFullInfo = false;
+            m_diskFullInfo = p_DiskFullInfo;
             SavedFilePath = null;
             OriginalPath = null;
             try
@@ -192,6 +192,18 @@ namespace MSGWriter
             }
             catch (IOException ex)
             {
+                // A partial file that the failed save left is removed first, as below, so the retry
+                // does not leave it beside its own output.
+                if (!Result)
+                {
+                    if (newMessage != null)
+                    {
+                        newMessage.Dispose();
+                        newMessage = null;
+                    }
+                    if (File.Exists(DestinationFilePath))
+                        File.Delete(DestinationFilePath);
+                }
                 // This retry reloads the EML with default options and does not call SetProperties.
                 // Its saved path replaces SavedFilePath, while FileNameChanged keeps the value set
                 // before the error.
@@ -222,8 +234,8 @@ namespace MSGWriter
                     }
                     catch (Exception ex1)
                     {
-                        MessageClass.ObjLogger.Error("MailToMSGConverter->convertMailToMSG_2 :: ", ex);
-                        MessageClass.ObjLogger.Error("Stack Strace :: " + ex.StackTrace);
+                        MessageClass.ObjLogger.Error("MailToMSGConverter->convertMailToMSG_2 :: ", ex1);
+                        MessageClass.ObjLogger.Error("Stack Strace :: " + ex1.StackTrace);
                     }
                 }
             }
@@ -249,9 +261,10 @@ namespace MSGWriter
         {
             bool flag = false;
             pPath = "";
+            Aspose.Email.Mail.MailMessage newMessage = null;
             try
             {
-                Aspose.Email.Mail.MailMessage newMessage = Aspose.Email.Mail.MailMessage.Load(pGenericMsgItem.m_strEMLFilePath, Aspose.Email.Mail.MailMessageLoadOptions.DefaultEml);
+                newMessage = Aspose.Email.Mail.MailMessage.Load(pGenericMsgItem.m_strEMLFilePath, Aspose.Email.Mail.MailMessageLoadOptions.DefaultEml);
                 for (int i = 0; i < 10; i++)
                 {
                     try
@@ -281,13 +294,18 @@ namespace MSGWriter
                 MessageClass.ObjLogger.Error("MailToMSGConverter->RetryIfIOError :: ", ex1);
                 MessageClass.ObjLogger.Error(" StackTrace:: " + ex1.StackTrace);
             }
+            finally
+            {
+                if (newMessage != null)
+                    newMessage.Dispose();
+            }
             return flag;
         }
 
         /// <summary>
         /// Replaces the To, Cc and Bcc lists with the stored item's fields. Each list has its own
         /// try, so a bad address in one list does not stop the others, but it does leave that list
-        /// partly filled.
+        /// partly filled, and is logged.
         /// </summary>
         private void SetProperties(ref Aspose.Email.Mail.MailMessage mailMsg, GenericMessageItem genericMessageItem)
         {
@@ -305,10 +323,10 @@ namespace MSGWriter
                         strAddresses = ((Mail)genericMessageItem).To.Split(strDelimiter, StringSplitOptions.RemoveEmptyEntries);
 
                         // Directory-style names contain commas, so such a field is split on commas
-                        // instead. This split keeps empty entries.
+                        // instead, also without empty entries.
                         if (((Mail)genericMessageItem).To.Contains("CN=") && ((Mail)genericMessageItem).To.Contains(","))
                         {
-                            strAddresses = ((Mail)genericMessageItem).To.Split(',');
+                            strAddresses = ((Mail)genericMessageItem).To.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                         }
 
                         foreach (string strTemp in strAddresses)
@@ -325,7 +343,7 @@ namespace MSGWriter
                 }
                 catch (Exception exTO)
                 {
-
+                    MessageClass.ObjLogger.Error("MailToMSGConverter-> SetProperties  :: ", exTO);
                 }
 
                 try
@@ -337,7 +355,7 @@ namespace MSGWriter
 
                         if (((Mail)genericMessageItem).CC.Contains("CN=") && ((Mail)genericMessageItem).CC.Contains(","))
                         {
-                            strAddresses = ((Mail)genericMessageItem).CC.Split(',');
+                            strAddresses = ((Mail)genericMessageItem).CC.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                         }
 
                         foreach (string strTemp in strAddresses)
@@ -352,7 +370,7 @@ namespace MSGWriter
                 }
                 catch (Exception exCC)
                 {
-
+                    MessageClass.ObjLogger.Error("MailToMSGConverter-> SetProperties  :: ", exCC);
                 }
 
                 try
@@ -364,7 +382,7 @@ namespace MSGWriter
 
                         if (((Mail)genericMessageItem).BCC.Contains("CN=") && ((Mail)genericMessageItem).BCC.Contains(","))
                         {
-                            strAddresses = ((Mail)genericMessageItem).BCC.Split(',');
+                            strAddresses = ((Mail)genericMessageItem).BCC.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                         }
 
                         foreach (string strTemp in strAddresses)
@@ -379,7 +397,7 @@ namespace MSGWriter
                 }
                 catch (Exception exBCC)
                 {
-
+                    MessageClass.ObjLogger.Error("MailToMSGConverter-> SetProperties  :: ", exBCC);
                 }
 
 
