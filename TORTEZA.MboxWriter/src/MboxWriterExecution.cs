@@ -334,7 +334,7 @@ namespace TORTEZA.MboxWriter
         public override bool AddItem(TORTEZA.SysMessagingItems.Folder p_objFolder, TORTEZA.Writer.CreateParams p_objItems)
         {
             bool status = false;
-            Mail files = null;
+            Mail objMail = null;
             TORTEZA.Writer.ItemInfo itemInfo = new TORTEZA.Writer.ItemInfo();
             TORTEZA.SysMessagingItems.GenericMessageItem objGenericMsgItem = (TORTEZA.SysMessagingItems.GenericMessageItem)p_objItems.objGenericMsgItem;
             string strMboxFileName = string.Empty;
@@ -398,7 +398,7 @@ namespace TORTEZA.MboxWriter
                 }
 
                 status = false;
-                files = null;
+                objMail = null;
                 itemInfo = new TORTEZA.Writer.ItemInfo();
 
                 itemInfo.FolderPath = p_objFolder.m_folderPath;
@@ -410,15 +410,15 @@ namespace TORTEZA.MboxWriter
                     IPMClassType ipmType = objGenericMsgItem.m_objIPMClassType;
                     if (ipmType == IPMClassType.IPM_NOTE)
                     {
-                        files = (Mail)objGenericMsgItem;
-                        if (!string.IsNullOrEmpty(files.m_strEMLFilePath))
+                        objMail = (Mail)objGenericMsgItem;
+                        if (!string.IsNullOrEmpty(objMail.m_strEMLFilePath))
                         {
                             // With an EML path, addEMLFromMIME first rebuilds the message from the
                             // item's fields and saves it over that path. It is then reloaded and
                             // written to the mbox, through Aspose when aspose_set. The item
                             // succeeds only when both steps do.
-                            status = addEMLFromMIME(files);
-                            status = (aspose_set ? addEMLFromPath_AspEmail(files.m_strEMLFilePath) : addEMLFromPath(files.m_strEMLFilePath,files)) && status;
+                            status = addEMLFromMIME(objMail);
+                            status = (aspose_set ? addEMLFromPath_AspEmail(objMail.m_strEMLFilePath) : addEMLFromPath(objMail.m_strEMLFilePath,objMail)) && status;
                         }
                         else
                         {
@@ -426,16 +426,16 @@ namespace TORTEZA.MboxWriter
                             // new path under the destination folder and sets temp_eml_set; it is
                             // written to the mbox the same way, then that temporary file is
                             // deleted.
-                            status = addEMLFromMIME(files);
+                            status = addEMLFromMIME(objMail);
                             if (temp_eml_set)
                             {
-                                status = (aspose_set ? addEMLFromPath_AspEmail(files.m_strEMLFilePath) : addEMLFromPath(files.m_strEMLFilePath, files)) && status;
-                                File.Delete(files.m_strEMLFilePath);
-                                files.m_strEMLFilePath = null;
+                                status = (aspose_set ? addEMLFromPath_AspEmail(objMail.m_strEMLFilePath) : addEMLFromPath(objMail.m_strEMLFilePath, objMail)) && status;
+                                File.Delete(objMail.m_strEMLFilePath);
+                                objMail.m_strEMLFilePath = null;
                                 temp_eml_set = false;
                             }
                         }
-                        itemInfo.Subject = files.Subject;
+                        itemInfo.Subject = objMail.Subject;
                         itemInfo.Type = TORTEZA.Writer.ItemType.Eml;
                         //logging exporting success in ExportLog.txt file in verbose mode
                         if (status)
@@ -470,7 +470,7 @@ namespace TORTEZA.MboxWriter
         /// </summary>
         public static string RemoveInvalidChar(string strString)
         {
-            string inValidChar = "";
+            string validPath = "";
             try
             {
                 string[] arrFileName = strString.Split(new char[] { '\\' });
@@ -482,24 +482,24 @@ namespace TORTEZA.MboxWriter
                         {
                             arrFileName[i] = arrFileName[i].Replace(c, '_');
                         }
-                        inValidChar = inValidChar + "\\" + arrFileName[i];
+                        validPath = validPath + "\\" + arrFileName[i];
                     }
                 }
 
-                return inValidChar.TrimStart(new char[] { '\\' });
+                return validPath.TrimStart(new char[] { '\\' });
             }
             catch (Exception e)
             {
 
             }
-            return inValidChar.TrimStart(new char[] { '\\' });
+            return validPath.TrimStart(new char[] { '\\' });
         }
 
         /// <summary>
         /// Replaces '/', '*', '?', '"', '&lt;', '&gt;', '|' and spaces with '_'. A null input is
         /// logged and returns null.
         /// </summary>
-        private string removeInvalidChar(string strString)
+        private string replaceInvalidCharsAndSpaces(string strString)
         {
             try
             {
@@ -525,7 +525,7 @@ namespace TORTEZA.MboxWriter
             }
             catch (Exception ex)
             {
-                m_LogFileObj.LogError(CLASS_NAME, "removeInvalidChar()", ex.Message + ex.StackTrace);
+                m_LogFileObj.LogError(CLASS_NAME, "replaceInvalidCharsAndSpaces()", ex.Message + ex.StackTrace);
                 return null;
             }
         }
@@ -555,7 +555,7 @@ namespace TORTEZA.MboxWriter
         public bool addEMLFromPath(string sEMLPath)
         {
             Email oEmail = null;
-            String str = "";      //content
+            String mime = "";      //content
             string sFinalEML = null;
             try
             {
@@ -572,10 +572,10 @@ namespace TORTEZA.MboxWriter
                     oEmail.LoadEml(sEMLPath);
                 }
 
-                StringBuilder sEML = new StringBuilder("From ");
+                StringBuilder sFromLine = new StringBuilder("From ");
                 formatSenderEmailAddress(oEmail.FromAddress);
-                sEML = sEML.Append(oEmail.FromAddress).Append(" ").Append(oEmail.LocalDate.DayOfWeek.ToString().Substring(0, 3)).Append(" ");
-                sEML = sEML.Append(oEmail.LocalDate.ToString("MMMM").Substring(0, 3)).Append(" ").Append(oEmail.LocalDate.Day).Append(" ").Append(oEmail.LocalDate.TimeOfDay).
+                sFromLine = sFromLine.Append(oEmail.FromAddress).Append(" ").Append(oEmail.LocalDate.DayOfWeek.ToString().Substring(0, 3)).Append(" ");
+                sFromLine = sFromLine.Append(oEmail.LocalDate.ToString("MMMM").Substring(0, 3)).Append(" ").Append(oEmail.LocalDate.Day).Append(" ").Append(oEmail.LocalDate.TimeOfDay).
                     Append(" ").Append(oEmail.LocalDate.Year);
 
                 try
@@ -595,8 +595,8 @@ namespace TORTEZA.MboxWriter
                     }
                     try
                     {
-                        str = null;
-                        str = oEmail.GetMime();
+                        mime = null;
+                        mime = oEmail.GetMime();
                     }
                     catch (Exception ex)
                     {
@@ -604,7 +604,7 @@ namespace TORTEZA.MboxWriter
                         {
                             // When GetMime fails, the EML file is copied line by line under the
                             // From line instead, and the method returns false.
-                            WriteBinary(sEMLPath, sEML);
+                            WriteBinary(sEMLPath, sFromLine);
                             return false;
                         }
                         catch (Exception e)
@@ -622,14 +622,14 @@ namespace TORTEZA.MboxWriter
                     // Drops one trailing CRLF so that the record ends with exactly the "\r\n\r\n"
                     // appended below. A null or one-character string throws here, and the catch
                     // then falls back to WriteBinary.
-                    if (str.Substring(str.Length - 2, 2) == "\r\n")
+                    if (mime.Substring(mime.Length - 2, 2) == "\r\n")
                     {
-                        str = str.Substring(0, str.Length - 2);
+                        mime = mime.Substring(0, mime.Length - 2);
                     }
 
                     // Each record is the From line, a CRLF, the MIME text, and one blank line that
                     // separates it from the next record.
-                    sFinalEML = sEML.ToString() + "\r\n" + str + "\r\n\r\n";
+                    sFinalEML = sFromLine.ToString() + "\r\n" + mime + "\r\n\r\n";
                     oSW.Write(System.Text.Encoding.UTF8.GetBytes(sFinalEML));
                 }
                 catch (Exception ex)
@@ -642,7 +642,7 @@ namespace TORTEZA.MboxWriter
                         }
                         else
                         {
-                            WriteBinary(sEMLPath, sEML);
+                            WriteBinary(sEMLPath, sFromLine);
                         }
                     }
                     catch (Exception e)
@@ -663,7 +663,7 @@ namespace TORTEZA.MboxWriter
                 {
                     oEmail = null;
                 }
-                str = null;
+                mime = null;
                 sFinalEML = null;
             }
 
@@ -674,7 +674,7 @@ namespace TORTEZA.MboxWriter
         public bool addEMLFromPath(string sEMLPath, Mail p_mailObject)
         {
             Email oEmail = null;
-            String str = "";      //content
+            String mime = "";      //content
             string sFinalEML = null;
             try
             {
@@ -689,7 +689,7 @@ namespace TORTEZA.MboxWriter
                     oEmail.LoadEml(sEMLPath);
                 }
 
-                StringBuilder sEML = new StringBuilder("From ");
+                StringBuilder sFromLine = new StringBuilder("From ");
 
                 // Overwrite the sender values in the EML file with the item's values
                 if (!string.IsNullOrEmpty(p_mailObject.SenderEmailAddress) && !string.IsNullOrEmpty(p_mailObject.SenderName))
@@ -730,13 +730,13 @@ namespace TORTEZA.MboxWriter
                 if (string.IsNullOrEmpty(oEmail.FromAddress))
                 {
                     // The placeholder is used when no sender address could be set.
-                    sEML = sEML.Append("???@???.com").Append(" ").Append(oEmail.LocalDate.DayOfWeek.ToString().Substring(0, 3)).Append(" ");
+                    sFromLine = sFromLine.Append("???@???.com").Append(" ").Append(oEmail.LocalDate.DayOfWeek.ToString().Substring(0, 3)).Append(" ");
                 }
                 else
                 {
-                    sEML = sEML.Append(oEmail.FromAddress).Append(" ").Append(oEmail.LocalDate.DayOfWeek.ToString().Substring(0, 3)).Append(" ");
+                    sFromLine = sFromLine.Append(oEmail.FromAddress).Append(" ").Append(oEmail.LocalDate.DayOfWeek.ToString().Substring(0, 3)).Append(" ");
                 }
-                sEML = sEML.Append(oEmail.LocalDate.ToString("MMMM").Substring(0, 3)).Append(" ").Append(oEmail.LocalDate.Day).Append(" ").Append(oEmail.LocalDate.TimeOfDay).
+                sFromLine = sFromLine.Append(oEmail.LocalDate.ToString("MMMM").Substring(0, 3)).Append(" ").Append(oEmail.LocalDate.Day).Append(" ").Append(oEmail.LocalDate.TimeOfDay).
                         Append(" ").Append(oEmail.LocalDate.Year);
 
                 try
@@ -754,14 +754,14 @@ namespace TORTEZA.MboxWriter
                     }
                     try
                     {
-                        str = null;
-                        str = oEmail.GetMime();
+                        mime = null;
+                        mime = oEmail.GetMime();
                     }
                     catch (Exception ex)
                     {
                         try
                         {
-                            WriteBinary(sEMLPath, sEML);
+                            WriteBinary(sEMLPath, sFromLine);
                             return false;
                         }
                         catch (Exception e)
@@ -777,9 +777,9 @@ namespace TORTEZA.MboxWriter
 
                 try
                 {
-                    if (str.Substring(str.Length - 2, 2) == "\r\n")
+                    if (mime.Substring(mime.Length - 2, 2) == "\r\n")
                     {
-                        str = str.Substring(0, str.Length - 2);
+                        mime = mime.Substring(0, mime.Length - 2);
                     }
 
                     // Insert the Bcc header when the item has Bcc recipients.
@@ -789,11 +789,11 @@ namespace TORTEZA.MboxWriter
                         // The Bcc line goes between the mbox From line and the MIME text, so it
                         // sits above the message's own headers.
                         bccAddress = "Bcc: " + p_mailObject.BCC;
-                        sFinalEML = sEML.ToString() + "\r\n" + bccAddress + "\r\n" + str + "\r\n\r\n";
+                        sFinalEML = sFromLine.ToString() + "\r\n" + bccAddress + "\r\n" + mime + "\r\n\r\n";
                     }
                     else
                     {
-                        sFinalEML = sEML.ToString() + "\r\n" + str + "\r\n\r\n";
+                        sFinalEML = sFromLine.ToString() + "\r\n" + mime + "\r\n\r\n";
                     }
 
                     oSW.Write(System.Text.Encoding.UTF8.GetBytes(sFinalEML));
@@ -808,7 +808,7 @@ namespace TORTEZA.MboxWriter
                         }
                         else
                         {
-                            WriteBinary(sEMLPath, sEML);
+                            WriteBinary(sEMLPath, sFromLine);
                         }
                     }
                     catch (Exception e)
@@ -829,7 +829,7 @@ namespace TORTEZA.MboxWriter
                 {
                     oEmail = null;
                 }
-                str = null;
+                mime = null;
                 sFinalEML = null;
             }
 
@@ -860,12 +860,12 @@ namespace TORTEZA.MboxWriter
         /// Lines are copied as they are, except that line endings become CRLF and the text is
         /// re-encoded as UTF-8. Lines starting with "From" are not escaped here.
         /// </summary>
-        private void WriteBinary(string sEMLPath, StringBuilder sEML)
+        private void WriteBinary(string sEMLPath, StringBuilder sFromLine)
         {
             try
             {
                 StringBuilder sb = new StringBuilder();
-                oSW.Write(System.Text.Encoding.UTF8.GetBytes(sEML.ToString()));
+                oSW.Write(System.Text.Encoding.UTF8.GetBytes(sFromLine.ToString()));
                 oSW.Write(System.Text.Encoding.UTF8.GetBytes("\r\n"));
 
                 string line;
@@ -943,8 +943,8 @@ namespace TORTEZA.MboxWriter
                     {
                         if (p_objMail.CC.Contains(","))
                         {
-                            string[] to = p_objMail.CC.Split(new char[] { ',' });
-                            foreach (string s in to)
+                            string[] cc = p_objMail.CC.Split(new char[] { ',' });
+                            foreach (string s in cc)
                             {
                                 if (!string.IsNullOrEmpty(s))
                                 {
@@ -954,8 +954,8 @@ namespace TORTEZA.MboxWriter
                         }
                         else if (p_objMail.CC.Contains(";"))
                         {
-                            string[] to = p_objMail.CC.Split(new char[] { ';' });
-                            foreach (string s in to)
+                            string[] cc = p_objMail.CC.Split(new char[] { ';' });
+                            foreach (string s in cc)
                             {
                                 if (!string.IsNullOrEmpty(s))
                                 {
@@ -976,8 +976,8 @@ namespace TORTEZA.MboxWriter
                     {
                         if (p_objMail.BCC.Contains(","))
                         {
-                            string[] to = p_objMail.BCC.Split(new char[] { ',' });
-                            foreach (string s in to)
+                            string[] bcc = p_objMail.BCC.Split(new char[] { ',' });
+                            foreach (string s in bcc)
                             {
                                 if (!string.IsNullOrEmpty(s))
                                 {
@@ -987,8 +987,8 @@ namespace TORTEZA.MboxWriter
                         }
                         else if (p_objMail.BCC.Contains(";"))
                         {
-                            string[] to = p_objMail.BCC.Split(new char[] { ';' });
-                            foreach (string s in to)
+                            string[] bcc = p_objMail.BCC.Split(new char[] { ';' });
+                            foreach (string s in bcc)
                             {
                                 if (!string.IsNullOrEmpty(s))
                                 {
@@ -1107,8 +1107,8 @@ namespace TORTEZA.MboxWriter
                                 // Hidden attachments are added as related parts. Their ContentID
                                 // is replaced in the body by the content id returned here, so that
                                 // HTML references point at the related part.
-                                string ss = emailObject.AddRelatedData(tempDirectory, curAttachment.AsArray);
-                                body = body.Replace(curAttachment.ContentID, ss);
+                                string contentId = emailObject.AddRelatedData(tempDirectory, curAttachment.AsArray);
+                                body = body.Replace(curAttachment.ContentID, contentId);
                             }
                             else
                             {
@@ -1479,7 +1479,7 @@ namespace TORTEZA.MboxWriter
             catch (Exception e)
             {
             }
-            String ss = oEmail.AddRelatedFile(AttachPath);
+            String contentId = oEmail.AddRelatedFile(AttachPath);
             Regex r = new Regex("src=");
             MatchCollection mc = r.Matches(f_Body);
             if (mc.Count > 0)
@@ -1488,16 +1488,16 @@ namespace TORTEZA.MboxWriter
                 {
                     try
                     {
-                        int colon = m.Index;
-                        int iColon = f_Body.IndexOf("\"", colon + 5);
+                        int srcIndex = m.Index;
+                        int closingQuoteIndex = f_Body.IndexOf("\"", srcIndex + 5);
                         // With the match at index c and the next quote at q, the substring length
                         // works out to q - c - 5, which is exactly the quoted value.
-                        int subLength = iColon - 2;
-                        int SectionLength = (subLength) - (colon + 4);
-                        String demo = f_Body.Substring(colon + 5, SectionLength + 1);
-                        if (demo.Contains(p_Attachmnt.FileName))
+                        int subLength = closingQuoteIndex - 2;
+                        int SectionLength = (subLength) - (srcIndex + 4);
+                        String srcValue = f_Body.Substring(srcIndex + 5, SectionLength + 1);
+                        if (srcValue.Contains(p_Attachmnt.FileName))
                         {
-                            String ret = f_Body.Replace(demo, "cid:" + ss);
+                            String ret = f_Body.Replace(srcValue, "cid:" + contentId);
                             f_Body = "";
                             f_Body = ret;
                         }
