@@ -241,7 +241,6 @@ namespace TORTEZA.MboxWriter
                     if (p_objFolder.m_strFolderName.Length > 64)
                         p_objFolder.m_strFolderName = p_objFolder.m_strFolderName.Substring(0, 20) + "LongPathFile";
 
-                    strMboxFileName = string.Empty;
                     strMboxFileName = folderPath.TrimEnd(new char[] { '\\' }) + Path.DirectorySeparatorChar + p_objFolder.m_strFolderName + ".mbox";
 
                     status = true;
@@ -336,7 +335,7 @@ namespace TORTEZA.MboxWriter
             bool status = false;
             Mail objMail = null;
             TORTEZA.Writer.ItemInfo itemInfo = new TORTEZA.Writer.ItemInfo();
-            TORTEZA.SysMessagingItems.GenericMessageItem objGenericMsgItem = (TORTEZA.SysMessagingItems.GenericMessageItem)p_objItems.objGenericMsgItem;
+            TORTEZA.SysMessagingItems.GenericMessageItem objGenericMsgItem = p_objItems.objGenericMsgItem;
             string strMboxFileName = string.Empty;
             try
             {
@@ -361,7 +360,7 @@ namespace TORTEZA.MboxWriter
                         {
                             // Cuts the name to at most 20 characters. After this, the 64-character
                             // cap below only matters on the short-path branch.
-                            p_objFolder.m_strFolderName = (p_objFolder.m_strFolderName).Substring(0, Math.Min(20, p_objFolder.m_strFolderName.Length));
+                            p_objFolder.m_strFolderName = p_objFolder.m_strFolderName.Substring(0, Math.Min(20, p_objFolder.m_strFolderName.Length));
                             destinationFolder = m_DestinationFolder + "\\" + "CDTPL" + "\\" + p_objFolder.m_strFolderName;
                         }
                         else
@@ -383,7 +382,6 @@ namespace TORTEZA.MboxWriter
                     if (p_objFolder.m_strFolderName.Length > 64)
                         p_objFolder.m_strFolderName = p_objFolder.m_strFolderName.Substring(0, 20) + "LongPathFile";
 
-                    strMboxFileName = string.Empty;
                     strMboxFileName = destinationFolder.TrimEnd(new char[] { '\\' }) + Path.DirectorySeparatorChar + p_objFolder.m_strFolderName + ".mbox";
                     // A new file goes through the Create/Append open. For an existing file, the
                     // stream already open on it is reused if there is one; otherwise the file is
@@ -396,10 +394,6 @@ namespace TORTEZA.MboxWriter
                         createMboxFile(strMboxFileName, true);
                     }
                 }
-
-                status = false;
-                objMail = null;
-                itemInfo = new TORTEZA.Writer.ItemInfo();
 
                 itemInfo.FolderPath = p_objFolder.m_folderPath;
                 // Throws if the folder has no ID or mailbox ID; the outer catch then returns
@@ -595,7 +589,6 @@ namespace TORTEZA.MboxWriter
                     }
                     try
                     {
-                        mime = null;
                         mime = oEmail.GetMime();
                     }
                     catch (Exception ex)
@@ -754,7 +747,6 @@ namespace TORTEZA.MboxWriter
                     }
                     try
                     {
-                        mime = null;
                         mime = oEmail.GetMime();
                     }
                     catch (Exception ex)
@@ -864,7 +856,6 @@ namespace TORTEZA.MboxWriter
         {
             try
             {
-                StringBuilder sb = new StringBuilder();
                 oSW.Write(System.Text.Encoding.UTF8.GetBytes(sFromLine.ToString()));
                 oSW.Write(System.Text.Encoding.UTF8.GetBytes("\r\n"));
 
@@ -888,7 +879,6 @@ namespace TORTEZA.MboxWriter
         private bool addEMLFromMIME(TORTEZA.SysMessagingItems.Mail p_objMail )
         {
             string mime = string.Empty;
-            string sBody = string.Empty;
             List<string> attachmentFilesList = new List<string>();
             string attachTempFolder = string.Empty;
             bool attachmentsAdded = true;
@@ -1078,13 +1068,13 @@ namespace TORTEZA.MboxWriter
                 emailObject.LocalDate = p_objMail.ReceivedDateTime;
 
 
-                if (((GenericMessageItem)p_objMail).Attachments != null)
+                if (p_objMail.Attachments != null)
                 {
-                    for (int i = 0; i < ((GenericMessageItem)p_objMail).Attachments.Count; i++)
+                    for (int i = 0; i < p_objMail.Attachments.Count; i++)
                     {
                         try
                         {
-                            TORTEZA.SysMessagingItems.Attachment curAttachment = (TORTEZA.SysMessagingItems.Attachment)((GenericMessageItem)p_objMail).Attachments[i];
+                            TORTEZA.SysMessagingItems.Attachment curAttachment = (TORTEZA.SysMessagingItems.Attachment)p_objMail.Attachments[i];
 
                             string tempDirectory = m_DestinationFolder;
                             tempDirectory += Path.DirectorySeparatorChar + "Attach";
@@ -1164,7 +1154,6 @@ namespace TORTEZA.MboxWriter
 
                 body = formatBody(p_objMail, body, emailObject);
 
-                mime = null;
                 mime = emailObject.GetMime();
 
 
@@ -1247,7 +1236,6 @@ namespace TORTEZA.MboxWriter
 
         private string getBCC(Email oEmail)
         {
-            string m_className = "getBCC";
             string bcc = string.Empty;
             try
             {
@@ -1263,7 +1251,7 @@ namespace TORTEZA.MboxWriter
             }
             catch (Exception ex)
             {
-                m_LogFileObj.LogError(CLASS_NAME, m_className, ex.Message);
+                m_LogFileObj.LogError(CLASS_NAME, "getBCC", ex.Message);
             }
             return bcc;
         }
@@ -1283,8 +1271,7 @@ namespace TORTEZA.MboxWriter
                 // returned.
                 ProcessedFilePath = tempDestinationFilePath.Substring(0, tempDestinationFilePath.LastIndexOf('\\'));
                 ProcessedFilePath = ProcessedFilePath + "\\" + NewFileName;
-                bool IsAnyWordBreakHappendForLongDestinationFilePath = IsLongFilePath(ProcessedFilePath);
-                if (IsAnyWordBreakHappendForLongDestinationFilePath)
+                if (IsLongFilePath(ProcessedFilePath))
                 {
                     // The length added by the "(n)" suffix is cut from the end of the base name
                     // before the name is made unique again. For example "a.pdf" becoming
@@ -1497,9 +1484,7 @@ namespace TORTEZA.MboxWriter
                         String srcValue = f_Body.Substring(srcIndex + 5, SectionLength + 1);
                         if (srcValue.Contains(p_Attachmnt.FileName))
                         {
-                            String ret = f_Body.Replace(srcValue, "cid:" + contentId);
-                            f_Body = "";
-                            f_Body = ret;
+                            f_Body = f_Body.Replace(srcValue, "cid:" + contentId);
                         }
                     }
                     catch (Exception e)
