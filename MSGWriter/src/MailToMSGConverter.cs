@@ -97,7 +97,7 @@ namespace MSGWriter
             OriginalPath = null;
             try
             {
-                success = convertMailToMSG_2(ObjParams, out SavedFilePath, out FileNameChanged, out OriginalPath);
+                success = convertMailToMSGUsingAspose(ObjParams, out SavedFilePath, out FileNameChanged, out OriginalPath);
             }
             catch (Exception ex)
             {
@@ -112,7 +112,7 @@ namespace MSGWriter
         /// IOException goes to RetryIfIOError. Any other failure before success deletes the partial
         /// file and falls back to convertMailToMSG.
         /// </summary>
-        private bool convertMailToMSG_2(CreateParams ObjParams, out string SavedFilePath, out bool FileNameChanged, out string OriginalPath)
+        private bool convertMailToMSGUsingAspose(CreateParams ObjParams, out string SavedFilePath, out bool FileNameChanged, out string OriginalPath)
         {
             bool Result = false;
 
@@ -124,8 +124,7 @@ namespace MSGWriter
             OriginalPath = null;
             try
             {
-                bool BoolResult = objMethods.ValidateParameters(ObjParams.DestinationFolderPath, ObjParams.DestinationFileNameWithoutExtension, ObjParams.objGenericMsgItem);
-                if (!BoolResult)
+                if (!objMethods.ValidateParameters(ObjParams.DestinationFolderPath, ObjParams.DestinationFileNameWithoutExtension, ObjParams.objGenericMsgItem))
                 {
                     return Result;
                 }
@@ -234,7 +233,7 @@ namespace MSGWriter
                     }
                     catch (Exception ex1)
                     {
-                        MessageClass.ObjLogger.Error("MailToMSGConverter->convertMailToMSG_2 :: ", ex1);
+                        MessageClass.ObjLogger.Error("MailToMSGConverter->convertMailToMSGUsingAspose :: ", ex1);
                         MessageClass.ObjLogger.Error("Stack Strace :: " + ex1.StackTrace);
                     }
                 }
@@ -259,7 +258,7 @@ namespace MSGWriter
         /// </summary>
         internal bool RetryIfIOError(string DestinationFilePath, Mail pGenericMsgItem, out string pPath)
         {
-            bool flag = false;
+            bool saved = false;
             pPath = "";
             Aspose.Email.Mail.MailMessage newMessage = null;
             try
@@ -274,7 +273,7 @@ namespace MSGWriter
                             DestinationFilePath = objMethods.GetNewFilePathIfFileAlreadyExists(DestinationFilePath);
                             newMessage.Save(DestinationFilePath, Aspose.Email.Mail.SaveOptions.DefaultMsgUnicode);
                             pPath = DestinationFilePath;
-                            flag = true;
+                            saved = true;
                             break;
                         }
                     }
@@ -284,7 +283,7 @@ namespace MSGWriter
                         MessageClass.ObjLogger.Error(" StackTrace:: " + ex.StackTrace);
                     }
                 }
-                if (!flag)
+                if (!saved)
                 {
                     MessageClass.ObjLogger.Error("*** Failed Export : Mail***** " + DestinationFilePath);
                 }
@@ -299,7 +298,7 @@ namespace MSGWriter
                 if (newMessage != null)
                     newMessage.Dispose();
             }
-            return flag;
+            return saved;
         }
 
         /// <summary>
@@ -329,9 +328,9 @@ namespace MSGWriter
                             strAddresses = ((Mail)genericMessageItem).To.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                         }
 
-                        foreach (string strTemp in strAddresses)
+                        foreach (string strAddress in strAddresses)
                         {
-                            mailMsg.To.Add(new Aspose.Email.Mail.MailAddress(strTemp, true));
+                            mailMsg.To.Add(new Aspose.Email.Mail.MailAddress(strAddress, true));
                         }
                     }
                     else
@@ -358,9 +357,9 @@ namespace MSGWriter
                             strAddresses = ((Mail)genericMessageItem).CC.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                         }
 
-                        foreach (string strTemp in strAddresses)
+                        foreach (string strAddress in strAddresses)
                         {
-                            mailMsg.CC.Add(new Aspose.Email.Mail.MailAddress(strTemp, true));
+                            mailMsg.CC.Add(new Aspose.Email.Mail.MailAddress(strAddress, true));
                         }
                     }
                     else
@@ -385,9 +384,9 @@ namespace MSGWriter
                             strAddresses = ((Mail)genericMessageItem).BCC.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                         }
 
-                        foreach (string strTemp in strAddresses)
+                        foreach (string strAddress in strAddresses)
                         {
-                            mailMsg.Bcc.Add(new Aspose.Email.Mail.MailAddress(strTemp, true));
+                            mailMsg.Bcc.Add(new Aspose.Email.Mail.MailAddress(strAddress, true));
                         }
                     }
                     else
@@ -479,8 +478,7 @@ namespace MSGWriter
             FileNameChanged = false;
             try
             {
-                bool BoolResult = objMethods.ValidateParameters(ObjParams.DestinationFolderPath, ObjParams.DestinationFileNameWithoutExtension, ObjParams.objGenericMsgItem);
-                if (!BoolResult)
+                if (!objMethods.ValidateParameters(ObjParams.DestinationFolderPath, ObjParams.DestinationFileNameWithoutExtension, ObjParams.objGenericMsgItem))
                 {
                     return Result;
                 }
