@@ -1076,19 +1076,19 @@ namespace TORTEZA.MboxWriter
                         {
                             TORTEZA.SysMessagingItems.Attachment curAttachment = (TORTEZA.SysMessagingItems.Attachment)p_objMail.Attachments[i];
 
-                            string tempDirectory = m_DestinationFolder;
-                            tempDirectory += Path.DirectorySeparatorChar + "Attach";
-                            if (!Directory.Exists(tempDirectory))
-                                Directory.CreateDirectory(tempDirectory);
-                            attachTempFolder = tempDirectory;
-                            tempDirectory += "\\" + GetAttachmentFileName(curAttachment.FileName);
+                            string attachmentPath = m_DestinationFolder;
+                            attachmentPath += Path.DirectorySeparatorChar + "Attach";
+                            if (!Directory.Exists(attachmentPath))
+                                Directory.CreateDirectory(attachmentPath);
+                            attachTempFolder = attachmentPath;
+                            attachmentPath += "\\" + GetAttachmentFileName(curAttachment.FileName);
 
                             // Gives each attachment a name that is unique within the Attach
                             // folder, so two attachments with the same file name don't overwrite
                             // each other.
-                            tempDirectory = GetNewFilePathIfFileAlreadyExists(tempDirectory, false);
+                            attachmentPath = GetNewFilePathIfFileAlreadyExists(attachmentPath, false);
 
-                            attachmentFilesList.Add(tempDirectory);
+                            attachmentFilesList.Add(attachmentPath);
 
                             byte[] attContents = curAttachment.AsArray;
 
@@ -1097,7 +1097,7 @@ namespace TORTEZA.MboxWriter
                                 // Hidden attachments are added as related parts. Their ContentID
                                 // is replaced in the body by the content id returned here, so that
                                 // HTML references point at the related part.
-                                string contentId = emailObject.AddRelatedData(tempDirectory, curAttachment.AsArray);
+                                string contentId = emailObject.AddRelatedData(attachmentPath, curAttachment.AsArray);
                                 body = body.Replace(curAttachment.ContentID, contentId);
                             }
                             else
@@ -1106,8 +1106,8 @@ namespace TORTEZA.MboxWriter
                                 {
                                     try
                                     {
-                                        File.WriteAllBytes(tempDirectory, attContents);
-                                        emailObject.AddFileAttachment(tempDirectory);
+                                        File.WriteAllBytes(attachmentPath, attContents);
+                                        emailObject.AddFileAttachment(attachmentPath);
                                     }
                                     catch (Exception ioException)
                                     {
@@ -1126,8 +1126,8 @@ namespace TORTEZA.MboxWriter
 
                                 try
                                 {
-                                    File.WriteAllBytes(tempDirectory, attContents);
-                                    emailObject.AddFileAttachment(tempDirectory);
+                                    File.WriteAllBytes(attachmentPath, attContents);
+                                    emailObject.AddFileAttachment(attachmentPath);
                                 }
                                 catch (Exception ioException)
                                 {
@@ -1225,9 +1225,9 @@ namespace TORTEZA.MboxWriter
                     if (Directory.Exists(attachTempFolder))
                         Directory.Delete(attachTempFolder, true);
                 }
-                catch (Exception exIgnore)
+                catch (Exception exDelete)
                 {
-                    m_LogFileObj.LogError(CLASS_NAME, "addEMLFromMIME", exIgnore.Message);
+                    m_LogFileObj.LogError(CLASS_NAME, "addEMLFromMIME", exDelete.Message);
                 }
             }
             // False when an attachment could not be added to the rebuilt message.
